@@ -13,7 +13,7 @@ namespace JeJeo
         {
             acao = a;
             // An invisible window whose only job is to receive WM_HOTKEY.
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" }); // sem título, o Mono não cria a janela
             // Id 1 must match UnregisterHotKey. NOREPEAT stops repeated firing while the keys are
             // held. If the combination is already taken, it never fires.
             RegisterHotKey(Handle, 1, 0x0003 /*ALT+CTRL*/ | 0x4000 /*NOREPEAT*/, (uint)Keys.J);

@@ -76,8 +76,8 @@ namespace JeJeo
             Controls.Add(web);
             Controls.Add(barra);
 
-            // Only Shift+Esc, with no other modifier, hides here.
-            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape && e.Modifiers == Keys.Shift) Esconder(); };
+            // Only Esc, with no modifier, hides here.
+            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape && e.Modifiers == Keys.None) Esconder(); };
             ResizeEnd += (s, e) => SalvarPosicao();
             // Only a user close (Alt+F4 and the like) turns into hiding. Other close reasons, such
             // as Windows shutting down, still close.

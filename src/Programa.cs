@@ -20,14 +20,18 @@ namespace JeJeo
             // shares the same handle name.
             var sinal = new EventWaitHandle(false, EventResetMode.AutoReset, "JeJeo-Welnovik-mostrar");
             if (!primeira)
+            {
+                sinal.Set(); // pede à que já está na bandeja para mostrar a janela
                 return; // já está na bandeja – fecha para não duplicar
+            }
             Directory.CreateDirectory(PASTA);
             // OR adds TLS 1.2 without removing protocols that are already enabled.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            // Passes false as `mostrar` to the tray context, which forwards it to Janela.Preparar.
-            Application.Run(new Bandeja(false, sinal));
+            // `mostrar` is true unless Windows started it with --bandeja. The tray context forwards it
+            // to Janela.Preparar.
+            Application.Run(new Bandeja(Array.IndexOf(args, "--bandeja") < 0, sinal));
         }
     }
 }
