@@ -6,6 +6,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -14,6 +16,7 @@ namespace JeJeo.Testes
     public class BandejaTestes : Ui
     {
         bool Visivel => Rodar(() => janela.Visible);
+        Color[] Pixels() => Rodar(() => { using var b = icone.Icon.ToBitmap(); return Enumerable.Range(0, b.Width * b.Height).Select(n => b.GetPixel(n % b.Width, n / b.Width)).ToArray(); });
 
         [Fact]
         public void IniciaComIconeEAlternaAJanela()
@@ -169,7 +172,7 @@ namespace JeJeo.Testes
         [Fact]
         public void IconeSegueOTema()
         {
-            Color Glifo() => Rodar(() => { using var b = icone.Icon.ToBitmap(); return Enumerable.Range(0, b.Width * b.Height).Select(n => b.GetPixel(n % b.Width, n / b.Width)).OrderBy(p => p.A).Last(); });
+            Color Glifo() => Pixels().OrderBy(p => p.A).Last();
             using var tema = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
             tema.SetValue("SystemUsesLightTheme", 1, RegistryValueKind.DWord);
             NovaBandeja();
@@ -177,6 +180,25 @@ namespace JeJeo.Testes
             tema.SetValue("SystemUsesLightTheme", 0, RegistryValueKind.DWord);
             Rodar(() => Chamar(bandeja, "DesenharIcone"));
             Assert.True(Glifo().R > 192);   // tema escuro: glifo branco
+        }
+
+        [Fact]
+        public void PaginaMarcaNaoLidasEDecideNavegacaoJanelasEPermissoes()
+        {
+            NovaBandeja();
+            var web = Campo<WebView2>(janela, "web").CoreWebView2;
+            // os eventos que a página dispara num navegador de verdade
+            T Disparar<T>(string evento, T args) { Rodar(() => Campo<Delegate>(web, evento).DynamicInvoke(web, args)); return args; }
+            bool Bolinha() => Pixels().Any(p => p.A > 128 && p.R > 192 && p.G < 64 && p.B < 64);
+            Disparar("WebMessageReceived", new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = "{\"naoLidas\": 3}" });
+            Assert.True(Bolinha());
+            Disparar("WebMessageReceived", new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = "{\"naoLidas\": 0}" });
+            Assert.False(Bolinha());
+            Assert.True(Disparar("NavigationStarting", new CoreWebView2NavigationStartingEventArgs { Uri = "https://outro.example/jejeo/" }).Cancel);
+            Assert.False(Disparar("NavigationStarting", new CoreWebView2NavigationStartingEventArgs { Uri = "https://portal-aulas.example/jejeo/sala" }).Cancel);
+            Assert.True(Disparar("NewWindowRequested", new CoreWebView2NewWindowRequestedEventArgs { Uri = "https://outro.example/" }).Handled);
+            Assert.Equal(CoreWebView2PermissionState.Allow, Disparar("PermissionRequested", new CoreWebView2PermissionRequestedEventArgs { Uri = "https://portal-aulas.example/jejeo/" }).State);
+            Assert.Equal(CoreWebView2PermissionState.Default, Disparar("PermissionRequested", new CoreWebView2PermissionRequestedEventArgs { Uri = "https://outro.example/" }).State);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -58,7 +59,7 @@ namespace JeJeo.Testes
         }
 
         [Fact]
-        public void ChatMostraOTituloDaPaginaERecarrega()
+        public void ChatMostraOTituloDaPaginaRecarregaETentaDeNovoQuandoFalha()
         {
             NovaBandeja(mostrar: true);
             var titulo = Campo<Label>(janela, "titulo");
@@ -69,8 +70,18 @@ namespace JeJeo.Testes
                 File.WriteAllText(pagina, original.Replace("<title>Chat das aulas", "<title>Chat novo"));
                 Clicar("Recarregar o chat");
                 Esperar(() => titulo.Text == "Chat novo");
+                // fora do ar, a carga falha; a janela tenta de novo sozinha até a página voltar
+                Directory.Move(site, site + ".fora");
+                Clicar("Recarregar o chat");
+                Thread.Sleep(1000);
+                Assert.Equal("Chat novo", Rodar(() => titulo.Text));
             }
-            finally { File.WriteAllText(pagina, original); }
+            finally
+            {
+                if (Directory.Exists(site + ".fora")) Directory.Move(site + ".fora", site);
+                File.WriteAllText(pagina, original);
+            }
+            Esperar(() => titulo.Text == "Chat das aulas");
         }
     }
 }
