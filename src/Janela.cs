@@ -245,8 +245,9 @@ namespace JeJeo
                 // Each new load starts without knowing whether the window is visible, so it is
                 // told on every completion.
                 AvisarPagina();
-                // Failures retry every 8 seconds with no limit, for as long as loads keep failing.
-                if (!e.IsSuccess) { await System.Threading.Tasks.Task.Delay(8000); Recarregar(); }
+                // Failures retry every 8 seconds with no limit, for as long as loads keep failing. A
+                // navigation cancelled here (a link sent to the browser) is no failure: the page stays.
+                if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) { await System.Threading.Tasks.Task.Delay(8000); Recarregar(); }
             };
             web.CoreWebView2.Navigate("https://portal-aulas.example/jejeo/?fonte=windows");
 

@@ -196,6 +196,11 @@ namespace JeJeo.Testes
             Assert.False(Bolinha());
             Assert.True(Disparar("NavigationStarting", new CoreWebView2NavigationStartingEventArgs { Uri = "https://outro.example/jejeo/" }).Cancel);
             Assert.False(Disparar("NavigationStarting", new CoreWebView2NavigationStartingEventArgs { Uri = "https://portal-aulas.example/jejeo/sala" }).Cancel);
+            // o link de fora vai para o navegador e a página fica como está, sem recarregar depois
+            int cargas = 0;
+            Rodar(() => { web.NavigationStarting += (o, e) => cargas++; web.Navigate("https://outro.example/"); });
+            Thread.Sleep(9000);
+            Assert.Equal(1, cargas);
             Assert.True(Disparar("NewWindowRequested", new CoreWebView2NewWindowRequestedEventArgs { Uri = "https://outro.example/" }).Handled);
             Assert.Equal(CoreWebView2PermissionState.Allow, Disparar("PermissionRequested", new CoreWebView2PermissionRequestedEventArgs { Uri = "https://portal-aulas.example/jejeo/" }).State);
             Assert.Equal(CoreWebView2PermissionState.Default, Disparar("PermissionRequested", new CoreWebView2PermissionRequestedEventArgs { Uri = "https://outro.example/" }).State);

@@ -16,6 +16,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class WebView2RuntimeNotFoundException : Exception { }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
 
     public class CoreWebView2EnvironmentOptions
     {
@@ -61,6 +62,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; set; }
     }
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
@@ -86,7 +88,8 @@ namespace Microsoft.Web.WebView2.Core
         {
             var inicio = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, inicio);
-            if (inicio.Cancel) return;
+            // a navegação cancelada termina sem sucesso, como no WebView2
+            if (inicio.Cancel) { NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled }); return; }
             bool ok = false;
             try
             {
