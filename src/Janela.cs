@@ -333,7 +333,7 @@ namespace JeJeo
             uint nosNavegador = 0;
             // BrowserProcessId is 0 until the browser exists. The nonzero check stops a failed pid
             // lookup (pid 0) from matching.
-            try { nosNavegador = (uint)(web.CoreWebView2?.BrowserProcessId ?? 0); } catch { }
+            try { nosNavegador = web.CoreWebView2?.BrowserProcessId ?? 0; } catch { }
 
             // The root is checked too, so a window is also ours when its root belongs to one of
             // our processes.
