@@ -355,11 +355,11 @@ namespace JeJeo
         void VigiarFoco()
         {
             abriuEm = DateTime.Now;
-            var fundo = GetForegroundWindow();
-            jaFoiNossa = EhNossa(fundo);
+            var frente = GetForegroundWindow();
+            jaFoiNossa = EhNossa(frente);
             // If the front window at opening is ours, there is no grace window. Otherwise that
             // window may keep focus without hiding us.
-            frenteAoAbrir = jaFoiNossa ? IntPtr.Zero : fundo;
+            frenteAoAbrir = jaFoiNossa ? IntPtr.Zero : frente;
             // One timer is created once and restarted on every Mostrar.
             if (vigia == null)
             {
