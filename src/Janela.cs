@@ -16,7 +16,7 @@ namespace JeJeo
         readonly Config cfg;
         bool pronta;
         const int BORDA = 6; // área sensível para redimensionar arrastando as bordas
-        System.DateTime escondeuEm = System.DateTime.MinValue;
+        DateTime escondeuEm = DateTime.MinValue;
         Timer vigia;           // fica de olho se clicaram fora do JeJeo
         IntPtr frenteAoAbrir;  // quem estava na frente quando o JeJeo abriu
 
@@ -188,7 +188,7 @@ namespace JeJeo
                 var ambiente = await CoreWebView2Environment.CreateAsync(null, System.IO.Path.Combine(Programa.PASTA, "navegador"), opcoes);
                 await web.EnsureCoreWebView2Async(ambiente);
             }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            catch (WebView2RuntimeNotFoundException)
             {
                 Opacity = op;
                 if (MessageBox.Show(
