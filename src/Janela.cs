@@ -154,11 +154,6 @@ namespace JeJeo
             base.WndProc(ref m);
         }
 
-        protected override void OnPaddingChanged(EventArgs e)
-        {
-            base.OnPaddingChanged(e);
-        }
-
         static readonly Color LILAS = Color.FromArgb(245, 243, 255);
         static readonly Color ROXO = Color.FromArgb(124, 58, 237);
 
